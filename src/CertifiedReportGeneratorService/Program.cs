@@ -1,0 +1,15 @@
+using System.ServiceProcess;
+using CertifiedReportGeneratorService;
+
+namespace CertifiedReportGeneratorService {
+    static class Program {
+        static void Main() {
+            ServiceBase[] ServicesToRun;
+            ServicesToRun = new ServiceBase[] 
+			{ 
+				new CertifiedReportGeneratorService() 
+			};
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Configuration.Install;
+using System.Runtime.ConstrainedExecution;
+using System.ServiceProcess;
+using System.ComponentModel;
+
+namespace CertifiedReportGeneratorService {
+    [RunInstaller(true)]
+    public partial class ProjectInstaller : Installer {
+        public ProjectInstaller() {
+            InitializeComponent();
+        }
+
+    }
+}
