@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace CertifiedReportGeneratorService.Tests {
+    public class ServiceTests : IDisposable {
+        const string RegistryKey = @"Software\Timberline\General";
+        const string IntervalValue = "CertifiedReportGenerationInterval";
+        readonly string configFolder = Path.Combine(Path.GetTempPath(), "crg-test-" + Guid.NewGuid().ToString("N"));
+
+        class HostedService : CertifiedReportGeneratorService {
+            public void Start() {
+                OnStart(new string[0]);
+            }
+        }
+
+        public ServiceTests() {
+            Environment.SetEnvironmentVariable("CRG_CONFIG_FOLDER", configFolder);
+            Directory.CreateDirectory(configFolder);
+        }
+
+        public void Dispose() {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegistryKey, true)) {
+                if (key != null) {
+                    key.DeleteValue(IntervalValue, false);
+                }
+            }
+        }
+
+        string File(string name) {
+            return Path.Combine(configFolder, name);
+        }
+
+        string DataFolder(string name, bool withJobCost, params string[] commitments) {
+            string folder = Directory.CreateDirectory(File(name)).FullName;
+            if (withJobCost) {
+                System.IO.File.WriteAllLines(Path.Combine(folder, "master.jcm"), commitments);
+            }
+            System.IO.File.WriteAllText(Path.Combine(folder, "master.apm"), "");
+            return folder;
+        }
+
+        // Writes the settings through the setup's start, then starts the service with a short registry interval.
+        void StartScheduledRun(string password, params string[] dataFolders) {
+            object exitCode = Assembly.Load("CertifiedReportServiceSetup").EntryPoint.Invoke(null,
+                new object[] { new[] { "3", "15", "PM", "true", "alice", password } });
+            Assert.Equal(0, (int)exitCode);
+            System.IO.File.WriteAllLines(File("datafolders.txt"), dataFolders);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryKey)) {
+                key.SetValue(IntervalValue, "300");
+            }
+            new HostedService().Start();
+            Dispose();
+        }
+
+        static void WaitFor(Func<bool> done) {
+            for (int i = 0; i < 100 && !done(); i++) {
+                Thread.Sleep(100);
+            }
+        }
+
+        [Fact]
+        public void StartWithoutSettingsLogsTheFailure() {
+            new HostedService().Start();
+            Assert.Contains("Failed to read configuration file on startup.", System.IO.File.ReadAllText(File("crgErrorLog.txt")));
+        }
+
+        [Fact]
+        public void ScheduledRunGeneratesReportsForEveryDataFolder() {
+            string first = DataFolder("first", true, "C-100", "", "C-101");
+            string second = DataFolder("second", true, "C-200", "C-201");
+            StartScheduledRun("secret", first, "", second);
+            WaitFor(() => System.IO.File.Exists(File("crgLastRun.bin")));
+            Assert.Equal(new[] { "C-100", "C-101" }, System.IO.File.ReadAllLines(Path.Combine(first, "certifiedreports.txt")));
+            Assert.Equal(new[] { "C-200", "C-201" }, System.IO.File.ReadAllLines(Path.Combine(second, "certifiedreports.txt")));
+            Assert.True(System.IO.File.Exists(File("crgLastRun.bin")));
+        }
+
+        [Fact]
+        public void ScheduledRunLogsAFolderWithoutJobCostAndGoesOn() {
+            string missing = DataFolder("missing", false);
+            string done = DataFolder("done", true, "C-300");
+            StartScheduledRun("secret", missing, done);
+            WaitFor(() => System.IO.File.Exists(File("crgLastRun.bin")));
+            Assert.Contains("Failed to open JCM for " + missing + ".", System.IO.File.ReadAllText(File("crgErrorLog.txt")));
+            Assert.False(System.IO.File.Exists(Path.Combine(missing, "certifiedreports.txt")));
+            Assert.Equal(new[] { "C-300" }, System.IO.File.ReadAllLines(Path.Combine(done, "certifiedreports.txt")));
+        }
+
+        [Fact]
+        public void ScheduledRunWithAnEmptyPasswordIsRefused() {
+            string folder = DataFolder("refused", true, "C-400");
+            StartScheduledRun("", folder);
+            Thread.Sleep(2000);
+            Assert.False(System.IO.File.Exists(Path.Combine(folder, "certifiedreports.txt")));
+            Assert.False(System.IO.File.Exists(File("crgLastRun.bin")));
+        }
+
+        [Fact]
+        public void InstallerRegistersTheServiceToStartAutomaticallyAsLocalSystem() {
+            using (ProjectInstaller installer = new ProjectInstaller()) {
+                ServiceInstaller service = installer.Installers.OfType<ServiceInstaller>().Single();
+                ServiceProcessInstaller process = installer.Installers.OfType<ServiceProcessInstaller>().Single();
+                Assert.Equal(new CertifiedReportGeneratorService().ServiceName, service.ServiceName);
+                Assert.Equal(ServiceStartMode.Automatic, service.StartType);
+                Assert.Equal(ServiceAccount.LocalSystem, process.Account);
+            }
+        }
+    }
+}
