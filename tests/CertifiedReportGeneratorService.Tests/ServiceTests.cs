@@ -32,25 +32,26 @@ namespace CertifiedReportGeneratorService.Tests {
             }
         }
 
-        string File(string name) {
+        string ConfigFile(string name) {
             return Path.Combine(configFolder, name);
         }
 
         string DataFolder(string name, bool withJobCost, params string[] commitments) {
-            string folder = Directory.CreateDirectory(File(name)).FullName;
+            string folder = Directory.CreateDirectory(ConfigFile(name)).FullName;
             if (withJobCost) {
-                System.IO.File.WriteAllLines(Path.Combine(folder, "master.jcm"), commitments);
+                File.WriteAllLines(Path.Combine(folder, "master.jcm"), commitments);
             }
-            System.IO.File.WriteAllText(Path.Combine(folder, "master.apm"), "");
+            File.WriteAllText(Path.Combine(folder, "master.apm"), "");
             return folder;
         }
 
-        // Writes the settings through the setup's start, then starts the service with a short registry interval.
+        // Writes the settings through the setup's start and starts the service on a short registry interval,
+        // removed again at once so that the run reschedules at the configured time.
         void StartScheduledRun(string password, params string[] dataFolders) {
             object exitCode = Assembly.Load("CertifiedReportServiceSetup").EntryPoint.Invoke(null,
                 new object[] { new[] { "3", "15", "PM", "true", "alice", password } });
             Assert.Equal(0, (int)exitCode);
-            System.IO.File.WriteAllLines(File("datafolders.txt"), dataFolders);
+            File.WriteAllLines(ConfigFile("datafolders.txt"), dataFolders);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryKey)) {
                 key.SetValue(IntervalValue, "300");
             }
@@ -67,7 +68,7 @@ namespace CertifiedReportGeneratorService.Tests {
         [Fact]
         public void StartWithoutSettingsLogsTheFailure() {
             new HostedService().Start();
-            Assert.Contains("Failed to read configuration file on startup.", System.IO.File.ReadAllText(File("crgErrorLog.txt")));
+            Assert.Contains("Failed to read configuration file on startup.", File.ReadAllText(ConfigFile("crgErrorLog.txt")));
         }
 
         [Fact]
@@ -75,10 +76,10 @@ namespace CertifiedReportGeneratorService.Tests {
             string first = DataFolder("first", true, "C-100", "", "C-101");
             string second = DataFolder("second", true, "C-200", "C-201");
             StartScheduledRun("secret", first, "", second);
-            WaitFor(() => System.IO.File.Exists(File("crgLastRun.bin")));
-            Assert.Equal(new[] { "C-100", "C-101" }, System.IO.File.ReadAllLines(Path.Combine(first, "certifiedreports.txt")));
-            Assert.Equal(new[] { "C-200", "C-201" }, System.IO.File.ReadAllLines(Path.Combine(second, "certifiedreports.txt")));
-            Assert.True(System.IO.File.Exists(File("crgLastRun.bin")));
+            WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
+            Assert.Equal(new[] { "C-100", "C-101" }, File.ReadAllLines(Path.Combine(first, "certifiedreports.txt")));
+            Assert.Equal(new[] { "C-200", "C-201" }, File.ReadAllLines(Path.Combine(second, "certifiedreports.txt")));
+            Assert.True(File.Exists(ConfigFile("crgLastRun.bin")));
         }
 
         [Fact]
@@ -86,10 +87,10 @@ namespace CertifiedReportGeneratorService.Tests {
             string missing = DataFolder("missing", false);
             string done = DataFolder("done", true, "C-300");
             StartScheduledRun("secret", missing, done);
-            WaitFor(() => System.IO.File.Exists(File("crgLastRun.bin")));
-            Assert.Contains("Failed to open JCM for " + missing + ".", System.IO.File.ReadAllText(File("crgErrorLog.txt")));
-            Assert.False(System.IO.File.Exists(Path.Combine(missing, "certifiedreports.txt")));
-            Assert.Equal(new[] { "C-300" }, System.IO.File.ReadAllLines(Path.Combine(done, "certifiedreports.txt")));
+            WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
+            Assert.Contains("Failed to open JCM for " + missing + ".", File.ReadAllText(ConfigFile("crgErrorLog.txt")));
+            Assert.False(File.Exists(Path.Combine(missing, "certifiedreports.txt")));
+            Assert.Equal(new[] { "C-300" }, File.ReadAllLines(Path.Combine(done, "certifiedreports.txt")));
         }
 
         [Fact]
@@ -97,8 +98,8 @@ namespace CertifiedReportGeneratorService.Tests {
             string folder = DataFolder("refused", true, "C-400");
             StartScheduledRun("", folder);
             Thread.Sleep(2000);
-            Assert.False(System.IO.File.Exists(Path.Combine(folder, "certifiedreports.txt")));
-            Assert.False(System.IO.File.Exists(File("crgLastRun.bin")));
+            Assert.False(File.Exists(Path.Combine(folder, "certifiedreports.txt")));
+            Assert.False(File.Exists(ConfigFile("crgLastRun.bin")));
         }
 
         [Fact]
