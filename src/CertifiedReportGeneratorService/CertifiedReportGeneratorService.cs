@@ -158,6 +158,7 @@ namespace CertifiedReportGeneratorService {
                 bool loggedIn = userService.Authenticate();
                 if (loggedIn == false) {
                     inUse = false;
+                    SetTimerInterval();
                     return;
                 }
 
@@ -168,10 +169,11 @@ namespace CertifiedReportGeneratorService {
                     short jobCostId = -1;
                     short apId = -1;
                     Sage.Data.CRE.FileOpenerUtility fo = null;
+                    CertifiedReportGenerator crg = null;
                     try {
                         IDataFolderInfo curFolder = dataFolders.GetItem(i);
                         fo = new Sage.Data.CRE.FileOpenerUtility(curFolder.Path, userName, clearTextPassword );
-                        CertifiedReportGenerator crg = new CertifiedReportGenerator();
+                        crg = new CertifiedReportGenerator();
                         jobCostId = fo.OpenDataFile("master", "jcm");
                         apId = fo.OpenDataFile("master", "apm");
                         if (jobCostId <= 0 || apId <= 0) {
@@ -188,6 +190,7 @@ namespace CertifiedReportGeneratorService {
                             }
                             apId = -1;
                          
+                            crg.Dispose();
                             continue;
                            
                         }
@@ -203,6 +206,9 @@ namespace CertifiedReportGeneratorService {
                     }
                     catch (Exception e) {
                         logException(e);
+                        if (crg != null) {
+                            crg.Dispose();
+                        }
                         if (fo != null) {
                             if (jobCostId > 0) {
                                 fo.CloseDataFile(jobCostId);
@@ -232,11 +238,11 @@ namespace CertifiedReportGeneratorService {
                         DataContractSerializer dcs = new DataContractSerializer(typeof(CertifiedReportsExpectationRecordsGenerationServiceSettings));
                         dcs.WriteObject(s, DateTime.Now);
                     }
-                    SetTimerInterval();
                 }
                 catch(Exception){
                 }
             }
+            SetTimerInterval();
         }
         protected override void Dispose(bool disposing)
         {

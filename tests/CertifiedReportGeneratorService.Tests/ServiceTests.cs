@@ -45,18 +45,33 @@ namespace CertifiedReportGeneratorService.Tests {
             return folder;
         }
 
-        // Writes the settings through the setup's start and starts the service on a short registry interval,
-        // removed again at once so that the run reschedules at the configured time.
-        void StartScheduledRun(string password, params string[] dataFolders) {
+        // Writes the settings through the setup's start.
+        static void WriteSettings(string password) {
             object exitCode = Assembly.Load("CertifiedReportServiceSetup").EntryPoint.Invoke(null,
                 new object[] { new[] { "3", "15", "PM", "true", "alice", password } });
             Assert.Equal(0, (int)exitCode);
-            File.WriteAllLines(ConfigFile("datafolders.txt"), dataFolders);
+        }
+
+        // Starts the service on a short registry interval. Unless it is kept for repeated runs, it is
+        // removed again at once so that the run reschedules at the configured time.
+        void StartScheduledRun(string password, bool keepInterval, params string[] dataFolders) {
+            WriteSettings(password);
+            if (dataFolders != null) {
+                File.WriteAllLines(ConfigFile("datafolders.txt"), dataFolders);
+            }
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryKey)) {
                 key.SetValue(IntervalValue, "300");
             }
             new HostedService().Start();
+            if (!keepInterval) {
+                Dispose();
+            }
+        }
+
+        // Removes the short interval and lets the run already scheduled reschedule at the configured time.
+        void StopRepeatedRuns() {
             Dispose();
+            Thread.Sleep(1000);
         }
 
         static void WaitFor(Func<bool> done) {
@@ -75,7 +90,7 @@ namespace CertifiedReportGeneratorService.Tests {
         public void ScheduledRunGeneratesReportsForEveryDataFolder() {
             string first = DataFolder("first", true, "C-100", "", "C-101");
             string second = DataFolder("second", true, "C-200", "C-201");
-            StartScheduledRun("secret", first, "", second);
+            StartScheduledRun("secret", false, first, "", second);
             WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
             Assert.Equal(new[] { "C-100", "C-101" }, File.ReadAllLines(Path.Combine(first, "certifiedreports.txt")));
             Assert.Equal(new[] { "C-200", "C-201" }, File.ReadAllLines(Path.Combine(second, "certifiedreports.txt")));
@@ -86,7 +101,7 @@ namespace CertifiedReportGeneratorService.Tests {
         public void ScheduledRunLogsAFolderWithoutJobCostAndGoesOn() {
             string missing = DataFolder("missing", false);
             string done = DataFolder("done", true, "C-300");
-            StartScheduledRun("secret", missing, done);
+            StartScheduledRun("secret", false, missing, done);
             WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
             Assert.Contains("Failed to open JCM for " + missing + ".", File.ReadAllText(ConfigFile("crgErrorLog.txt")));
             Assert.False(File.Exists(Path.Combine(missing, "certifiedreports.txt")));
@@ -94,12 +109,27 @@ namespace CertifiedReportGeneratorService.Tests {
         }
 
         [Fact]
-        public void ScheduledRunWithAnEmptyPasswordIsRefused() {
+        public void ScheduledRunWithAnEmptyPasswordIsRefusedAndTriedAgain() {
             string folder = DataFolder("refused", true, "C-400");
-            StartScheduledRun("", folder);
+            StartScheduledRun("", true, folder);
             Thread.Sleep(2000);
             Assert.False(File.Exists(Path.Combine(folder, "certifiedreports.txt")));
             Assert.False(File.Exists(ConfigFile("crgLastRun.bin")));
+            WriteSettings("secret");
+            WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
+            StopRepeatedRuns();
+            Assert.Equal(new[] { "C-400" }, File.ReadAllLines(Path.Combine(folder, "certifiedreports.txt")));
+        }
+
+        [Fact]
+        public void ScheduledRunThatFailsIsTriedAgain() {
+            string folder = DataFolder("late", true, "C-500");
+            StartScheduledRun("secret", true, null);
+            WaitFor(() => File.Exists(ConfigFile("crgErrorLog.txt")));
+            File.WriteAllLines(ConfigFile("datafolders.txt"), new[] { folder });
+            WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
+            StopRepeatedRuns();
+            Assert.Equal(new[] { "C-500" }, File.ReadAllLines(Path.Combine(folder, "certifiedreports.txt")));
         }
 
         [Fact]
