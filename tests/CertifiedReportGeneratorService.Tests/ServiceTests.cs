@@ -52,9 +52,8 @@ namespace CertifiedReportGeneratorService.Tests {
             Assert.Equal(0, (int)exitCode);
         }
 
-        // Starts the service on a short registry interval. Unless it is kept for repeated runs, it is
-        // removed again at once so that the run reschedules at the configured time.
-        void StartScheduledRun(string password, bool keepInterval, params string[] dataFolders) {
+        // Starts the service on a short registry interval, kept so that each run reschedules the next one soon.
+        void StartRepeatedRuns(string password, params string[] dataFolders) {
             WriteSettings(password);
             if (dataFolders != null) {
                 File.WriteAllLines(ConfigFile("datafolders.txt"), dataFolders);
@@ -63,9 +62,12 @@ namespace CertifiedReportGeneratorService.Tests {
                 key.SetValue(IntervalValue, "300");
             }
             new HostedService().Start();
-            if (!keepInterval) {
-                Dispose();
-            }
+        }
+
+        // As above, with the interval removed again at once so that the run reschedules at the configured time.
+        void StartScheduledRun(string password, params string[] dataFolders) {
+            StartRepeatedRuns(password, dataFolders);
+            Dispose();
         }
 
         // Removes the short interval and lets the run already scheduled reschedule at the configured time.
@@ -90,7 +92,7 @@ namespace CertifiedReportGeneratorService.Tests {
         public void ScheduledRunGeneratesReportsForEveryDataFolder() {
             string first = DataFolder("first", true, "C-100", "", "C-101");
             string second = DataFolder("second", true, "C-200", "C-201");
-            StartScheduledRun("secret", false, first, "", second);
+            StartScheduledRun("secret", first, "", second);
             WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
             Assert.Equal(new[] { "C-100", "C-101" }, File.ReadAllLines(Path.Combine(first, "certifiedreports.txt")));
             Assert.Equal(new[] { "C-200", "C-201" }, File.ReadAllLines(Path.Combine(second, "certifiedreports.txt")));
@@ -101,7 +103,7 @@ namespace CertifiedReportGeneratorService.Tests {
         public void ScheduledRunLogsAFolderWithoutJobCostAndGoesOn() {
             string missing = DataFolder("missing", false);
             string done = DataFolder("done", true, "C-300");
-            StartScheduledRun("secret", false, missing, done);
+            StartScheduledRun("secret", missing, done);
             WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
             Assert.Contains("Failed to open JCM for " + missing + ".", File.ReadAllText(ConfigFile("crgErrorLog.txt")));
             Assert.False(File.Exists(Path.Combine(missing, "certifiedreports.txt")));
@@ -111,7 +113,7 @@ namespace CertifiedReportGeneratorService.Tests {
         [Fact]
         public void ScheduledRunWithAnEmptyPasswordIsRefusedAndTriedAgain() {
             string folder = DataFolder("refused", true, "C-400");
-            StartScheduledRun("", true, folder);
+            StartRepeatedRuns("", folder);
             Thread.Sleep(2000);
             Assert.False(File.Exists(Path.Combine(folder, "certifiedreports.txt")));
             Assert.False(File.Exists(ConfigFile("crgLastRun.bin")));
@@ -124,7 +126,7 @@ namespace CertifiedReportGeneratorService.Tests {
         [Fact]
         public void ScheduledRunThatFailsIsTriedAgain() {
             string folder = DataFolder("late", true, "C-500");
-            StartScheduledRun("secret", true, null);
+            StartRepeatedRuns("secret", null);
             WaitFor(() => File.Exists(ConfigFile("crgErrorLog.txt")));
             File.WriteAllLines(ConfigFile("datafolders.txt"), new[] { folder });
             WaitFor(() => File.Exists(ConfigFile("crgLastRun.bin")));
