@@ -15,22 +15,22 @@ namespace CertifiedReportServiceSetup {
         private int ap = 0;
         private bool e = false;
         [NonSerialized]
-        private static byte[] ck = {
+        private static byte[] credentialKey = {
             0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 
             0x09, 0x0a, 0x0b, 0x0c, 0x0d, 0x0e, 0x0f, 0x10, 
             0x11, 0x12, 0x13, 0x14, 0x15, 0x16, 0x17, 0x18, 
             0x19, 0x1a, 0x1b, 0x1c, 0x1d, 0x1e, 0x1f, 0x20
                         };
         [NonSerialized]
-        private static byte[] civ ={0x01, 0x02, 0x03, 0x04,  
+        private static byte[] credentialIv ={0x01, 0x02, 0x03, 0x04,  
 			                                       0x05, 0x06, 0x07, 0x08,   
 			                                       0x09, 0x0a, 0x0b, 0x0c,   
 			                                       0x0d, 0x0e, 0x0f, 0x10  };
         [NonSerialized]
-        private byte[] dk = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xab, 0xcd, 0xef };
+        private byte[] fileKey = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xab, 0xcd, 0xef };
 
         [NonSerialized]
-        private byte[] dIv = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xab, 0xcd, 0xef };
+        private byte[] fileIv = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xab, 0xcd, 0xef };
 
         public int Hour {
             get {
@@ -92,8 +92,8 @@ namespace CertifiedReportServiceSetup {
         }
         private byte[] Encrypt(string encryptThis) {
             using (RijndaelManaged myRijndael = new RijndaelManaged()) {
-                myRijndael.Key = ck;
-                myRijndael.IV = civ;
+                myRijndael.Key = credentialKey;
+                myRijndael.IV = credentialIv;
                 ICryptoTransform encryptor = myRijndael.CreateEncryptor(myRijndael.Key, myRijndael.IV);
                 using (MemoryStream memStreamEncryptor = new MemoryStream()) {
                     using (CryptoStream csEncryptStream = new CryptoStream(memStreamEncryptor, encryptor, CryptoStreamMode.Write)) {
@@ -108,13 +108,13 @@ namespace CertifiedReportServiceSetup {
         private string Decrypt(byte[] decryptThis) {
             string sResult = string.Empty;
             using (RijndaelManaged myRijndael = new RijndaelManaged()) {
-                myRijndael.Key = ck;
-                myRijndael.IV = civ;
+                myRijndael.Key = credentialKey;
+                myRijndael.IV = credentialIv;
                 ICryptoTransform decryptor = myRijndael.CreateDecryptor(myRijndael.Key, myRijndael.IV);
                 using (MemoryStream memStreamDecryptor = new MemoryStream(decryptThis)) {
                     using (CryptoStream csDecrypt = new CryptoStream(memStreamDecryptor, decryptor, CryptoStreamMode.Read)) {
-                        using (StreamReader swDecryptUser = new StreamReader(csDecrypt)) {
-                            sResult = swDecryptUser.ReadToEnd();
+                        using (StreamReader srDecryptStream = new StreamReader(csDecrypt)) {
+                            sResult = srDecryptStream.ReadToEnd();
                         }
                     }
                 }
@@ -127,10 +127,9 @@ namespace CertifiedReportServiceSetup {
             }
         }
         public void Write() {
-            new DESCryptoServiceProvider();
             DESCryptoServiceProvider cryptoService = new DESCryptoServiceProvider();
             using (Stream s = File.Create(ConfigFilePath)) {
-                using (CryptoStream cs = new CryptoStream(s, cryptoService.CreateEncryptor(dk, dIv), CryptoStreamMode.Write)) {
+                using (CryptoStream cs = new CryptoStream(s, cryptoService.CreateEncryptor(fileKey, fileIv), CryptoStreamMode.Write)) {
 
                     DataContractSerializer dcs = new DataContractSerializer(typeof(CertifiedReportsExpectationRecordsGenerationServiceSettings));
                     dcs.WriteObject(cs, this);
@@ -138,11 +137,10 @@ namespace CertifiedReportServiceSetup {
             }
         }
         public void Read() {
-            new DESCryptoServiceProvider();
             DESCryptoServiceProvider cryptoService = new DESCryptoServiceProvider();
             CertifiedReportsExpectationRecordsGenerationServiceSettings cer;
             using (Stream s = File.OpenRead(ConfigFilePath)) {
-                using (CryptoStream cs = new CryptoStream(s, cryptoService.CreateDecryptor(dk, dIv), CryptoStreamMode.Read)) {
+                using (CryptoStream cs = new CryptoStream(s, cryptoService.CreateDecryptor(fileKey, fileIv), CryptoStreamMode.Read)) {
                     DataContractSerializer dcs = new DataContractSerializer(typeof(CertifiedReportsExpectationRecordsGenerationServiceSettings));
                     cer = (CertifiedReportsExpectationRecordsGenerationServiceSettings)dcs.ReadObject(cs);
                 }
