@@ -57,20 +57,19 @@ namespace CertifiedReportGeneratorService {
                 if(dInterval > 90000000 || dInterval <= 0)
                     dInterval = 90000000;
                 try {
-                    double tmpInterval = -1;
+                    double registryInterval = -1;
                     RegistryKey devKey = Registry.LocalMachine.OpenSubKey(@"Software\Timberline\General");
                     if (null != devKey) {
-                        tmpInterval = Double.Parse((string)devKey.GetValue("CertifiedReportGenerationInterval", "-1"));
+                        registryInterval = Double.Parse((string)devKey.GetValue("CertifiedReportGenerationInterval", "-1"));
                     }
-                    if (tmpInterval > .50) {
-                        dInterval = tmpInterval;
+                    if (registryInterval > .50) {
+                        dInterval = registryInterval;
                     }
                 }
                 catch (Exception) {
                 }
                 if (settings.Enabled) {
-                    System.Threading.TimerCallback cb = new System.Threading.TimerCallback(this.OnTimer);
-                    _timer = new Timer(cb, null, (long)dInterval, -1);
+                    _timer = new Timer(OnTimer, null, (long)dInterval, -1);
                 }
             }
             catch (Exception ex) {
@@ -135,26 +134,26 @@ namespace CertifiedReportGeneratorService {
             }
             catch(Exception){
             }
-            bool success = false;
+            bool failed = false;
             try {
                 inUse = true;
-                CertifiedReportsExpectationRecordsGenerationServiceSettings service = new CertifiedReportsExpectationRecordsGenerationServiceSettings();
-                service.Read();
-                String userName = service.UserName;
-                String clearTextPassword = service.Password;
+                CertifiedReportsExpectationRecordsGenerationServiceSettings settings = new CertifiedReportsExpectationRecordsGenerationServiceSettings();
+                settings.Read();
+                String userName = settings.UserName;
+                String clearTextPassword = settings.Password;
 
                 CRESession session = CRESessionFactory.GetCRESession();
                 ConnectionProvider.EstablishSystemConnection(session);
                 Sage.Business.Security.UserServices userService = new Sage.Business.Security.UserServices();
                 userService.EntityService = Sage.Business.AOF.EntityServiceFactory.Create(session);
                 Sage.Business.Security.SecurityServices.CachedPasswordPolicy();
-                System.Security.SecureString cleatTestSecurePassword = new System.Security.SecureString();
+                System.Security.SecureString securePassword = new System.Security.SecureString();
                 char[] chars = clearTextPassword.ToCharArray();
                 foreach (char ch in chars) {
-                    cleatTestSecurePassword.AppendChar(ch);
+                    securePassword.AppendChar(ch);
                 }
                 userService.UserIdentifier = userName;
-                userService.ClearTextPassword = cleatTestSecurePassword;
+                userService.ClearTextPassword = securePassword;
                 bool loggedIn = userService.Authenticate();
                 if (loggedIn == false) {
                     inUse = false;
@@ -219,19 +218,19 @@ namespace CertifiedReportGeneratorService {
                             }
                             apId = -1;
                         }
-                        success = true;
+                        failed = true;
                         continue;
                     }
                 }
             }
             catch (Exception e) {
                 logException(e);
-                success = true;
+                failed = true;
             }
             finally{
                 inUse = false;
             }
-            if(!success){
+            if(!failed){
                 try {
                     string lrPath = Path.Combine(Sage.Configuration.Paths.ConfigFolder, "crgLastRun.bin");
                     using(Stream s = File.Create(lrPath)){
