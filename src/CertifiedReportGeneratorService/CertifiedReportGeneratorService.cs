@@ -1,5 +1,4 @@
 using System;
-using System.Configuration.Install;
 using System.ServiceProcess;
 using Sage.Business;
 using Sage.ApplicationServices.UI;

@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using CertifiedReportGeneratorService;
 
 namespace CertifiedReportGeneratorService {
     static class Program {

@@ -1,5 +1,4 @@
 using System.Configuration.Install;
-using System.Runtime.ConstrainedExecution;
 using System.ServiceProcess;
 using System.ComponentModel;
 
